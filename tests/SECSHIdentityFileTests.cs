@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Security.Cryptography;
 using System.Text;
 using jp.torlatix.ssh.jsch;
@@ -57,6 +58,23 @@ namespace jp.torlatix.tests
             var rsa = new RSACryptoServiceProvider();
             rsa.ImportParameters(new RSAParameters { Exponent = key[1], Modulus = key[2] });
             Assert.True(rsa.VerifyData(Data, new SHA1CryptoServiceProvider(), signature[1]));
+        }
+
+        /// <summary>
+        /// rsa-3des's d mod (p-1) has its top bit set; rsa-none's coefficient is a byte shorter
+        /// than its primes. Windows refuses to import parameters of any other length.
+        /// </summary>
+        [Theory]
+        [InlineData("rsa-3des.key", "secret")]
+        [InlineData("rsa-none.key", null)]
+        public void RSAKeyParametersHaveTheLengthsThatImportNeeds(string name, string passphrase)
+        {
+            var identity = new SECSHIdentityFile(path(name), passphrase);
+            var rsa = (RSAParameters)typeof(SECSHIdentityFile).GetField("RSAParameters", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(identity);
+
+            var half = (rsa.Modulus.Length + 1) / 2;
+            Assert.Equal(rsa.Modulus.Length, rsa.D.Length);
+            Assert.Equal(new[] { half, half, half }, new[] { rsa.DP.Length, rsa.DQ.Length, rsa.InverseQ.Length });
         }
 
         [Fact]

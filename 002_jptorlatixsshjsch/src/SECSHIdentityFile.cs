@@ -214,9 +214,9 @@ namespace jp.torlatix.ssh.jsch
 
                         this.RSAParameters = new RSAParameters();
                         this.RSAParameters.Exponent = e;
-                        this.RSAParameters.D = d;
+                        this.RSAParameters.D = convertFixedLength(d, n.Length);
                         this.RSAParameters.Modulus = n;
-                        this.RSAParameters.InverseQ = coefficient;
+                        this.RSAParameters.InverseQ = convertFixedLength(coefficient, P.Length);
                         this.RSAParameters.P = P;
                         this.RSAParameters.Q = Q;
 
@@ -244,8 +244,11 @@ namespace jp.torlatix.ssh.jsch
 
                         Array.Reverse(this.RSAParameters.DP);
                         // ToByteArray returns little-endian bytes, while RSAParameters expects
-                        // big-endian, so both results are reversed back.
+                        // big-endian, so both results are reversed back, then fitted to the
+                        // primes' length without the sign byte.
                         Array.Reverse(this.RSAParameters.DQ);
+                        this.RSAParameters.DP = convertFixedLength(this.RSAParameters.DP, P.Length);
+                        this.RSAParameters.DQ = convertFixedLength(this.RSAParameters.DQ, Q.Length);
                     }
                     else if (publicKeyType == "ssh-dss")
                     {
@@ -302,6 +305,18 @@ namespace jp.torlatix.ssh.jsch
         }
 
         /// <summary>
+        /// Pads a big-endian value with leading zeros, or drops its leading zero bytes, to exactly
+        /// length bytes, the length that RSAParameters needs on import.
+        /// </summary>
+        static byte[] convertFixedLength(byte[] bytes, int length)
+        {
+            var fixedBytes = new byte[length];
+            var count = Math.Min(bytes.Length, length);
+            Buffer.BlockCopy(bytes, bytes.Length - count, fixedBytes, length - count, count);
+            return fixedBytes;
+        }
+
+        /// <summary>
         /// Always reports success, because decryption already happened in the constructor.
         /// </summary>
         public bool decrypt()
@@ -341,7 +356,7 @@ namespace jp.torlatix.ssh.jsch
                 var rsa = new RSACryptoServiceProvider();
                 rsa.ImportParameters(this.RSAParameters);
                 var formatter = new RSAPKCS1SignatureFormatter(rsa);
-                formatter.SetHashAlgorithm("SHA-1");
+                formatter.SetHashAlgorithm("SHA1");
                 signature = formatter.CreateSignature(hash);
             }
             else if (this.SSHPublicKeyType == "ssh-dss")
