@@ -79,12 +79,12 @@ namespace jp.torlatix.ex
 
             // Each entry is written as the key serializer's root element followed by the value's,
             // which is the order ReadXml reads them back in.
-            foreach (var pair in this.Keys)
+            foreach (var key in this.Keys)
             {
                 writer.WriteStartElement("Entry");
 
-                keySerializer.Serialize(writer, pair);
-                valueSerializer.Serialize(writer, this[pair]);
+                keySerializer.Serialize(writer, key);
+                valueSerializer.Serialize(writer, this[key]);
 
                 writer.WriteEndElement();
             }

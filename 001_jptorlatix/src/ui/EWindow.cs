@@ -78,7 +78,7 @@ namespace jp.torlatix.ui
             if (WindowSetting == null)
             {
                 WindowSetting = InitialSetting ?? new EWindowSetting();
-                this.Initialized += (param0, param1) =>
+                this.Initialized += (sender, e) =>
                 {
                     // When neither Width nor Height was set in XAML, the window sizes itself to
                     // its content on first show.
@@ -89,16 +89,16 @@ namespace jp.torlatix.ui
                 };
                 // After the first layout, switching to Manual lets the user resize freely, and the
                 // saved size then comes from the actual window.
-                this.Loaded += (param0, param1) => { this.SizeToContent = SizeToContent.Manual; };
+                this.Loaded += (sender, e) => { this.SizeToContent = SizeToContent.Manual; };
             }
 
             // Bindings are set on Initialized, after XAML has applied its values, so the stored
             // setting overrides them on later launches.
-            this.Initialized += (param0, param1) => { initializeSettingBinding(); };
+            this.Initialized += (sender, e) => { initializeSettingBinding(); };
 
             // The save happens on every close, whether the settings were loaded or created; a
             // write failure throws out of the Closed handler.
-            this.Closed += (param0, param1) => { EXMLSerializer.saveXML(new FileInfo(filePath), this.WindowSetting); };
+            this.Closed += (sender, e) => { EXMLSerializer.saveXML(new FileInfo(filePath), this.WindowSetting); };
         }
 
         private void initializeSettingBinding()
