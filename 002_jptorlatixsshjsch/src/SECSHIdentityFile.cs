@@ -25,7 +25,7 @@ namespace jp.torlatix.ssh.jsch
 
         byte[] PrivateKeyBinary;
 
-        byte[] SignatureBlob;
+        byte[] PublicKeyBlob;
 
         RSAParameters RSAParameters;
 
@@ -220,25 +220,25 @@ namespace jp.torlatix.ssh.jsch
                         this.RSAParameters.P = P;
                         this.RSAParameters.Q = Q;
 
-                        var inverseDbytes = d.copy();
-                        var inversePbytes = P.copy();
-                        var inverseQbytes = Q.copy();
+                        var reversedDbytes = d.copy();
+                        var reversedPbytes = P.copy();
+                        var reversedQbytes = Q.copy();
 
-                        inverseDbytes = convertMpintPositive(inverseDbytes);
-                        inversePbytes = convertMpintPositive(inversePbytes);
-                        inverseQbytes = convertMpintPositive(inverseQbytes);
+                        reversedDbytes = convertMpintPositive(reversedDbytes);
+                        reversedPbytes = convertMpintPositive(reversedPbytes);
+                        reversedQbytes = convertMpintPositive(reversedQbytes);
 
                         // BigInteger reads little-endian two's complement, so the big-endian
                         // values are reversed only after the leading zero has been added. That
                         // zero then lands at the end as a positive sign byte.
-                        Array.Reverse(inverseDbytes);
-                        Array.Reverse(inversePbytes);
-                        Array.Reverse(inverseQbytes);
+                        Array.Reverse(reversedDbytes);
+                        Array.Reverse(reversedPbytes);
+                        Array.Reverse(reversedQbytes);
 
                         // CRT exponents are derived as d mod (p-1) and d mod (q-1), since the file
                         // stores only e, d, n, the coefficient, q and p.
-                        this.RSAParameters.DP = (new BigInteger(inverseDbytes) % (new BigInteger(inversePbytes) - 1)).ToByteArray();
-                        this.RSAParameters.DQ = (new BigInteger(inverseDbytes) % (new BigInteger(inverseQbytes) - 1)).ToByteArray();
+                        this.RSAParameters.DP = (new BigInteger(reversedDbytes) % (new BigInteger(reversedPbytes) - 1)).ToByteArray();
+                        this.RSAParameters.DQ = (new BigInteger(reversedDbytes) % (new BigInteger(reversedQbytes) - 1)).ToByteArray();
                         // NOTICE この逆順は教えてもらった本家（jsch）では逆順になっていなかったんだけど、
                         // 大きさがおかしい、ということで試行錯誤して逆順にしたら正しくなった。
 
@@ -282,7 +282,7 @@ namespace jp.torlatix.ssh.jsch
                     }
 
                     var publicKey = SSHStream.generateSSHFragment(parameters);
-                    this.SignatureBlob = publicKey;
+                    this.PublicKeyBlob = publicKey;
                 }
             }
         }
@@ -338,7 +338,7 @@ namespace jp.torlatix.ssh.jsch
 
         public byte[] getPublicKeyBlob()
         {
-            return this.SignatureBlob;
+            return this.PublicKeyBlob;
         }
 
         public byte[] getSignature(Session session, byte[] data)
