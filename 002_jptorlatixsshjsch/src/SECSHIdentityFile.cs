@@ -75,8 +75,7 @@ namespace jp.torlatix.ssh.jsch
                 {
                     if (line == "---- END SSH2 ENCRYPTED PRIVATE KEY ----")
                     {
-                        var content = builder.ToString();
-                        data = Convert.FromBase64String(content);
+                        data = Convert.FromBase64String(builder.ToString());
                         break;
                     }
                     builder.Append(line);
@@ -161,7 +160,7 @@ namespace jp.torlatix.ssh.jsch
                         var digest = md5.ComputeHash(hashSource, 0, passPhraseBytes.Length + position);
                         Buffer.BlockCopy(digest, 0, hashes, position, digest.Length);
                         Buffer.BlockCopy(digest, 0, hashSource, passPhraseBytes.Length + position, digest.Length);
-                        position += md5.HashSize / 8;
+                        position += hashSize;
                     }
                     Buffer.BlockCopy(hashes, 0, key, 0, key.Length);
 
@@ -281,8 +280,7 @@ namespace jp.torlatix.ssh.jsch
                         throw new SSHException(string.Format("未サポートの秘密鍵アルゴリズムです。報告があればサポートできるかも？[{0}]", publicKeyType));
                     }
 
-                    var publicKey = SSHStream.generateSSHFragment(parameters);
-                    this.PublicKeyBlob = publicKey;
+                    this.PublicKeyBlob = SSHStream.generateSSHFragment(parameters);
                 }
             }
         }
@@ -379,9 +377,7 @@ namespace jp.torlatix.ssh.jsch
 
             // The result is the SSH signature form, made of the key type name followed by the raw
             // signature, each length-prefixed.
-            var result = SSHStream.generateSSHFragment(new[] { Encoding.UTF8.GetBytes(this.SSHPublicKeyType), signature });
-
-            return result;
+            return SSHStream.generateSSHFragment(new[] { Encoding.UTF8.GetBytes(this.SSHPublicKeyType), signature });
         }
 
         public bool isEncrypted()

@@ -36,8 +36,7 @@ namespace jp.torlatix.setting
             XmlSerializer serializer = new XmlSerializer(typeof(SettingTree));
             // When the file has no "Setting" elements, SettingNodeList may come back null rather
             // than empty, so callers should check it.
-            SettingTree settingTree = (SettingTree)serializer.Deserialize(reader);
-            return settingTree;
+            return (SettingTree)serializer.Deserialize(reader);
         }
 
         #endregion
